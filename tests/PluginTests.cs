@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Dalmemex.SilksongMod;
+using UnityEngine;
+using Xunit;
+
+// Drives the plug-in as BepInEx and the game join it. Its state is static, so every test is in this one class
+// (xunit runs them one at a time) and Awake runs once, in a temporary game folder.
+public class PluginTests
+{
+    static readonly DalmemexSilksongModPlugin Plugin = new DalmemexSilksongModPlugin();
+    static readonly string DataFolder;
+
+    static PluginTests()
+    {
+        string gameFolder = Path.Combine(Path.GetTempPath(), "EasyTranslationTests-" + Guid.NewGuid());
+        Directory.CreateDirectory(Path.Combine(gameFolder, "Resources", "Languages"));
+        Directory.SetCurrentDirectory(gameFolder);
+        DataFolder = Path.Combine(gameFolder, "BepInEx", "plugins", "EasyTranslation", "Data");
+        Call("Awake");
+    }
+
+    static void Call(string method) =>
+        typeof(DalmemexSilksongModPlugin).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Plugin, null);
+
+    static void Press(KeyCode key)
+    {
+        Input.KeyDownThisFrame = key;
+        Call("Update");
+        Input.KeyDownThisFrame = null;
+    }
+
+    static void Sheet(string name, string text) => File.WriteAllText(Path.Combine("Resources", "Languages", name + ".txt"), text);
+
+    static void Custom(string name, string text) => File.WriteAllText(Path.Combine(DataFolder, "Custom_EN_Plaintext", name + ".txt"), text);
+
+    static TextAsset Load(string name) => (TextAsset)Resources.Load("Languages/" + name, typeof(TextAsset));
+
+    static string DumpPath(string name) => Path.Combine(DataFolder, "Dumps_EN", name + ".txt");
+
+    [Fact]
+    public void TracksOnlyEnglishSheetsAndDumpsPlainOnesRaw()
+    {
+        Assert.True(Directory.Exists(Path.Combine(DataFolder, "Custom_EN_Plaintext")));
+        Sheet("EN_Plain", "Hello\nWorld");
+        Sheet("DE_Plain", "Hallo");
+        Load("EN_Plain");
+        Load("DE_Plain");
+
+        Press(KeyCode.F1);
+
+        Assert.Equal("--- CONTENT NOT MARKED AS ENCRYPTED (DUMPING RAW) ---\nHello\nWorld", File.ReadAllText(DumpPath("EN_Plain")));
+        Assert.False(File.Exists(DumpPath("DE_Plain")));
+    }
+
+    [Fact]
+    public void HotLoadingHandsTheGameTheCustomFileEncrypted()
+    {
+        Sheet("EN_Hot", "game text");
+        Custom("EN_Hot", "Bonjour v1");
+
+        TextAsset asset = Load("EN_Hot");
+
+        Assert.Equal("EN_Hot", asset.name);
+        Assert.Equal(16, Convert.FromBase64String(asset.text).Length);
+    }
+
+    [Fact]
+    public void F2TurnsHotLoadingOffAndOn()
+    {
+        Sheet("EN_Toggle", "game text");
+        Custom("EN_Toggle", "mine");
+
+        Press(KeyCode.F2);
+        Assert.Equal("game text", Load("EN_Toggle").text);
+        Press(KeyCode.F2);
+        Assert.NotEqual("game text", Load("EN_Toggle").text);
+    }
+
+    [Fact]
+    public void F1WritesFailedDecryptionsRawAndSkipsEmptySheets()
+    {
+        Sheet("EN_NotCipher", "QUJDRA==");
+        Sheet("EN_Empty", "");
+        Load("EN_NotCipher");
+        Load("EN_Empty");
+
+        Press(KeyCode.F1);
+
+        Assert.Equal("--- DECRYPTION FAILED (WRONG KEY / CORRUPT DATA). DUMPING RAW CONTENT BELOW ---\nQUJDRA==", File.ReadAllText(DumpPath("EN_NotCipher")));
+        Assert.False(File.Exists(DumpPath("EN_Empty")));
+    }
+}
