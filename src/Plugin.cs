@@ -190,7 +190,7 @@ namespace Dalmemex.SilksongMod
             using (var rijndael = new RijndaelManaged())
             {
                 rijndael.Key = EncryptionKey;
-                rijndael.Mode = CipherMode.CBC;
+                rijndael.Mode = CipherMode.ECB;
                 rijndael.Padding = PaddingMode.PKCS7;
 
                 using (var transform = rijndael.CreateDecryptor())
@@ -209,7 +209,7 @@ namespace Dalmemex.SilksongMod
             using (var rijndael = new RijndaelManaged())
             {
                 rijndael.Key = EncryptionKey;
-                rijndael.Mode = CipherMode.CBC;
+                rijndael.Mode = CipherMode.ECB;
                 rijndael.Padding = PaddingMode.PKCS7;
 
                 using (var transform = rijndael.CreateEncryptor())

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using Dalmemex.SilksongMod;
 using UnityEngine;
 using Xunit;
@@ -39,6 +41,14 @@ public class PluginTests
 
     static string DumpPath(string name) => Path.Combine(DataFolder, "Dumps_EN", name + ".txt");
 
+    static Aes GameCipher()
+    {
+        var aes = Aes.Create();
+        aes.Key = (byte[])typeof(DalmemexSilksongModPlugin).GetField("EncryptionKey", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        aes.Mode = CipherMode.ECB;
+        return aes;
+    }
+
     [Fact]
     public void TracksOnlyEnglishSheetsAndDumpsPlainOnesRaw()
     {
@@ -64,6 +74,23 @@ public class PluginTests
 
         Assert.Equal("EN_Hot", asset.name);
         Assert.Equal(16, Convert.FromBase64String(asset.text).Length);
+    }
+
+    [Fact]
+    public void EncryptedSheetsAndHotLoadedFilesDumpDecrypted()
+    {
+        byte[] plain = Encoding.UTF8.GetBytes("Hornet: Farewell, little ghost.");
+        Sheet("EN_Secret", Convert.ToBase64String(GameCipher().EncryptEcb(plain, PaddingMode.PKCS7)));
+        Sheet("EN_Swapped", "game text");
+        Custom("EN_Swapped", "Bonjour v1");
+        Load("EN_Secret");
+        TextAsset swapped = Load("EN_Swapped");
+
+        Press(KeyCode.F1);
+
+        Assert.Equal("Hornet: Farewell, little ghost.", File.ReadAllText(DumpPath("EN_Secret")));
+        Assert.Equal("Bonjour v1", File.ReadAllText(DumpPath("EN_Swapped")));
+        Assert.Equal("Bonjour v1", Encoding.UTF8.GetString(GameCipher().DecryptEcb(Convert.FromBase64String(swapped.text), PaddingMode.PKCS7)));
     }
 
     [Fact]
