@@ -266,7 +266,7 @@ namespace Dalmemex.SilksongMod
                 {
                     bool contentIsEncrypted = !string.IsNullOrEmpty(textAsset.text) && DalmemexSilksongModPlugin.IsBase64String(textAsset.text);
 
-                    var assetInfo = DalmemexSilksongModPlugin.LoadedTextAssetsInfo.Find(info => info.Asset == textAsset);
+                    var assetInfo = DalmemexSilksongModPlugin.LoadedTextAssetsInfo.Find(info => info.OriginalPath == path);
                     if (assetInfo == null)
                     {
                         assetInfo = new DalmemexSilksongModPlugin.TextAssetInfo

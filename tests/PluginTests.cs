@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using Dalmemex.SilksongMod;
+using TeamCherry.Localization;
 using UnityEngine;
 using Xunit;
 
@@ -117,5 +118,36 @@ public class PluginTests
 
         Assert.Equal("--- DECRYPTION FAILED (WRONG KEY / CORRUPT DATA). DUMPING RAW CONTENT BELOW ---\nQUJDRA==", File.ReadAllText(DumpPath("EN_NotCipher")));
         Assert.False(File.Exists(DumpPath("EN_Empty")));
+    }
+
+    [Fact]
+    public void F3AppliesAnEditedCustomFileWithHotLoadingOff()
+    {
+        Sheet("EN_Reload", "game text");
+        Custom("EN_Reload", "v1");
+        Load("EN_Reload");
+        Press(KeyCode.F2);
+        Custom("EN_Reload", "v2");
+        GameManager.instance = new GameManager();
+
+        Press(KeyCode.F3);
+        Press(KeyCode.F1);
+        Press(KeyCode.F2);
+
+        Assert.Equal("v2", File.ReadAllText(DumpPath("EN_Reload")));
+    }
+
+    [Fact]
+    public void F3WithoutGameManagerOnlyWarns()
+    {
+        GameManager.instance = null;
+        TextWriter stdout = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(log);
+
+        Press(KeyCode.F3);
+
+        Console.SetOut(stdout);
+        Assert.Contains("[Warning:EasyTranslation by dalmemex] GameManager.instance not found.", log.ToString());
     }
 }
