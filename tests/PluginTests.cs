@@ -46,7 +46,6 @@ public class PluginTests
     {
         var aes = Aes.Create();
         aes.Key = (byte[])typeof(DalmemexSilksongModPlugin).GetField("EncryptionKey", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        aes.Mode = CipherMode.ECB;
         return aes;
     }
 
