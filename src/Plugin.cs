@@ -4,13 +4,11 @@ using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using TeamCherry.Localization;
 using UnityEngine;
-using static UnityEngine.Resources;
 
 
 namespace Dalmemex.SilksongMod
